@@ -93,10 +93,10 @@ namespace PritaTia
         public int MonoJoinMs = 120;        // 净化单声道：音符间隙短于 N ms 时相同音高连接
         public int MonoMergeMs;             // 净化单声道：补噪时值下限 ms（0=关=保留断音）
         /// <summary>
-        /// Load accepts only 0–4. BuildCleanCfg treats the last index of the preset table as
-        /// custom.
+        /// Load accepts any index of NoteClean.PresetName. BuildCleanCfg treats the last index of
+        /// the preset table as custom.
         /// </summary>
-        public int CleanPreset = 1;          // 清理转换预设：0严格 1标准 2敏感 3乱奏 4自定义
+        public int CleanPreset = 1;          // 清理转换预设：0关 1标准 2宽松 3像SongMaster 4严格 5自定义
         // 下面几项「清理转换」与 MidiClean 同名 key，用于 Settings↔UI 往返；坏值容忍回退默认
         public int CleanVel = 50;           // 力度阈值
         public int CleanMinDur = 60;        // 音符最短 ms
@@ -174,9 +174,8 @@ namespace PritaTia
             // above.
             if (p >= NoteClean.PresetName.Length) p = 1;
             CleanCfg c = NoteClean.Preset(p);
-            // The custom slot is the last entry of NoteClean.PresetName, not the literal 4. Load
-            // caps CleanPreset at 4, so the preset table and that cap must change together, or
-            // saved choices shift to a different preset.
+            // The custom slot is the last entry of NoteClean.PresetName, not a literal. Load caps
+            // CleanPreset at the same table, so the two change together.
             if (p == NoteClean.PresetName.Length - 1) // 自定义: 以控件为准
             {
                 c.On = true;
@@ -302,7 +301,7 @@ namespace PritaTia
                         else if (k == "MonoMinSegMs") { int d; if (int.TryParse(v, out d) && d >= 20 && d <= 500) s.MonoMinSegMs = d; }
                         else if (k == "MonoJoinMs") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 1000) s.MonoJoinMs = d; }
                         else if (k == "MonoMergeMs") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 500) s.MonoMergeMs = d; }
-                        else if (k == "CleanPreset") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 4) s.CleanPreset = d; }
+                        else if (k == "CleanPreset") { int d; if (int.TryParse(v, out d) && d >= 0 && d < NoteClean.PresetName.Length) s.CleanPreset = d; }
                         else if (k == "CleanVel") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 127) s.CleanVel = d; }
                         else if (k == "CleanMinDur") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 2000) s.CleanMinDur = d; }
                         else if (k == "CleanLoPitch") { int d; if (int.TryParse(v, out d) && d >= 0 && d <= 127) s.CleanLoPitch = d; }

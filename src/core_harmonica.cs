@@ -227,7 +227,7 @@ namespace PritaTia
                             break;
                         }
                     }
-                    if (l.IndexOf("—") > 0) title = l.Split(new char[] { '—' })[0].Trim();
+                    if (l.IndexOf("—") > 0) title = l.Split(new char[] { '—' })[1].Trim();
                 }
                 else if (l.IndexOf("三角洲口琴谱") >= 0 && l.IndexOf("—") > 0)
                 {

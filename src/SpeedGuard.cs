@@ -21,7 +21,7 @@ namespace PritaTia
             int best = 0, a = 0;
             for (int b = 0; b < on.Count; b++)
             {
-                while (on[b] - on[a] >= 1.0) a++;
+                while (on[b] - on[a] >= 1.0 - 1e-9) a++;
                 if (b - a + 1 > best) best = b - a + 1;
             }
             return best;

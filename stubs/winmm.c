@@ -3,13 +3,16 @@
  * to the file named by WINMM_LOG (else stderr), so a run shows which notes went out. */
 #include <stdio.h>
 #include <stdlib.h>
-#include <stdint.h>
+#include <stdarg.h>
 
-static void logf_(const char *fmt, unsigned a, unsigned b, unsigned c, unsigned d)
+static void logf_(const char *fmt, ...)
 {
     const char *p = getenv("WINMM_LOG");
     FILE *f = (p && *p) ? fopen(p, "a") : NULL;
-    fprintf(f ? f : stderr, fmt, a, b, c, d);
+    va_list ap;
+    va_start(ap, fmt);
+    vfprintf(f ? f : stderr, fmt, ap);
+    va_end(ap);
     if (f) fclose(f);
 }
 
@@ -17,20 +20,20 @@ int midiOutOpen(void **h, int dev, void *cb, void *inst, int flags)
 {
     static int handle = 1;
     *h = &handle;
-    logf_("midiOutOpen dev=%d flags=%u\n", (unsigned)dev, (unsigned)flags, 0, 0);
+    logf_("midiOutOpen dev=%d flags=%d\n", dev, flags);
     return 0;
 }
 
-int midiOutClose(void *h) { logf_("midiOutClose\n", 0, 0, 0, 0); return 0; }
-int midiOutReset(void *h) { logf_("midiOutReset\n", 0, 0, 0, 0); return 0; }
-int midiOutSetVolume(void *h, int vol) { logf_("midiOutSetVolume 0x%08x\n", (unsigned)vol, 0, 0, 0); return 0; }
+int midiOutClose(void *h) { logf_("midiOutClose\n"); return 0; }
+int midiOutReset(void *h) { logf_("midiOutReset\n"); return 0; }
+int midiOutSetVolume(void *h, int vol) { logf_("midiOutSetVolume 0x%08x\n", (unsigned)vol); return 0; }
 
 int midiOutShortMsg(void *h, int msg)
 {
     unsigned st = msg & 0xF0, ch = msg & 0x0F, d1 = (msg >> 8) & 0x7F, d2 = (msg >> 16) & 0x7F;
-    if (st == 0x90 && d2 > 0) logf_("note_on ch=%u pitch=%u vel=%u%s\n", ch, d1, d2, 0);
-    else if (st == 0x80 || st == 0x90) logf_("note_off ch=%u pitch=%u%s%s\n", ch, d1, 0, 0);
-    else if (st == 0xC0) logf_("program ch=%u prog=%u%s%s\n", ch, d1, 0, 0);
-    else logf_("short 0x%06x%s%s%s\n", (unsigned)msg, 0, 0, 0);
+    if (st == 0x90 && d2 > 0) logf_("note_on ch=%u pitch=%u vel=%u\n", ch, d1, d2);
+    else if (st == 0x80 || st == 0x90) logf_("note_off ch=%u pitch=%u\n", ch, d1);
+    else if (st == 0xC0) logf_("program ch=%u prog=%u\n", ch, d1);
+    else logf_("short 0x%06x\n", (unsigned)msg);
     return 0;
 }

@@ -193,8 +193,9 @@ namespace PritaTia
         }
 
         /// <summary>
-        /// Lists top-level .mid and .midi files, lower-cased so before/after comparisons ignore
-        /// case. Returns an empty list if the folder is missing or unreadable.
+        /// Lists top-level .mid and .midi files with their paths as listed, so a found file can be
+        /// opened on a case-sensitive file system. Returns an empty list if the folder is missing
+        /// or unreadable.
         /// </summary>
         private static List<string> EnumerateMidiArtifacts(string outDir)
         {
@@ -203,9 +204,9 @@ namespace PritaTia
             {
                 if (!Directory.Exists(outDir)) return r;
                 string[] mids = Directory.GetFiles(outDir, "*.mid", SearchOption.TopDirectoryOnly);
-                for (int i = 0; i < mids.Length; i++) r.Add(mids[i].ToLower());
+                for (int i = 0; i < mids.Length; i++) r.Add(mids[i]);
                 string[] mids2 = Directory.GetFiles(outDir, "*.midi", SearchOption.TopDirectoryOnly);
-                for (int i = 0; i < mids2.Length; i++) r.Add(mids2[i].ToLower());
+                for (int i = 0; i < mids2.Length; i++) r.Add(mids2[i]);
             }
             catch { }
             return r;

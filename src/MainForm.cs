@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -682,7 +683,7 @@ namespace PritaTia
         // CloudSort：0 时间 1 名称 2 热度 3 下载；CloudSortDir 每种一位，1=从大到小
         List<SongEntry> SortedCloud()
         {
-            List<SongEntry> L = new List<SongEntry>(cloudAll);
+            List<SongEntry> L = cloudAll;
             int mode = S.CloudSort;
             string[] dirs = (S.CloudSortDir ?? "").Split(',');
             int sign = mode < dirs.Length && dirs[mode].Trim() == "0" ? 1 : -1;
@@ -696,10 +697,8 @@ namespace PritaTia
                 else c = x.Downloads.CompareTo(y.Downloads);
                 return c * sign;
             };
-            // 稳定排序：同值保持服务器给的顺序
-            List<SongEntry> orig = new List<SongEntry>(L);
-            L.Sort(delegate (SongEntry a, SongEntry b) { int c = cmp(a, b); return c != 0 ? c : orig.IndexOf(a).CompareTo(orig.IndexOf(b)); });
-            return L;
+            // OrderBy 是稳定排序：同值保持服务器给的顺序
+            return L.OrderBy(e => e, Comparer<SongEntry>.Create(cmp)).ToList();
         }
 
         void FlipSort()

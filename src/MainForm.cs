@@ -23,7 +23,7 @@ namespace PritaTia
         List<SongEntry> localAll = new List<SongEntry>();
         List<SongEntry> scoreAll = new List<SongEntry>();
         List<SongEntry> cloudAll = new List<SongEntry>();
-        bool extrasKicked, loading;
+        bool loading;
 
         static Settings S { get { return AppEnv.S; } }
 
@@ -157,10 +157,17 @@ namespace PritaTia
         {
             if (View == 0) localAll = LocalSongs();
             else if (View == 1) scoreAll = ScoreSongs();
-            else if (!extrasKicked) { extrasKicked = true; Cloud.KickExtras(delegate { try { BeginInvoke((Action)delegate { RefreshCloudText(); }); } catch { } }); }
+            else Cloud.KickExtras(delegate { try { BeginInvoke((Action)delegate { RefreshCloudText(); }); } catch { } });
             filterBox.Visible = View == 0;
             searchBox.Visible = sortBox.Visible = searchBtn.Visible = flipBtn.Visible = View == 2;
             ShowRows();
+        }
+
+        // 切到某个视图并重新读取（下拉框换了会自己 Reload，没换就手动 Reload 一次）
+        void ShowView(int v)
+        {
+            if (viewBox.SelectedIndex != v) viewBox.SelectedIndex = v;
+            else Reload();
         }
 
         public void ShowRows()
@@ -238,7 +245,7 @@ namespace PritaTia
                 SongEntry e = new SongEntry();
                 e.ScorePath = p; e.Title = title; e.Badge = "口琴谱";
                 e.Sub = "BPM " + bpm.ToString("0.#", CultureInfo.InvariantCulture) + " · " + hn.Count + " 个音";
-                Guard(e);
+                Guard(e, ScoreNotes(hn));
                 L.Add(e);
             }
             return L;
@@ -259,15 +266,18 @@ namespace PritaTia
             if (groups.Count == 0) return shown;
             List<SongEntry> rows = new List<SongEntry>();
             groups.Add(LibraryGroups.Ungrouped);
+            // 每首歌的分组只查一次；分组名单里没有的算未分组
+            string[] of = new string[shown.Count];
+            for (int i = 0; i < shown.Count; i++)
+            {
+                of[i] = LibraryGroups.GroupOf(KeyOf(shown[i]));
+                if (!LibraryGroups.Has(of[i])) of[i] = LibraryGroups.Ungrouped;
+            }
             for (int g = 0; g < groups.Count; g++)
             {
                 List<SongEntry> members = new List<SongEntry>();
                 for (int i = 0; i < shown.Count; i++)
-                {
-                    string gg = LibraryGroups.GroupOf(KeyOf(shown[i]));
-                    if (!LibraryGroups.Has(gg)) gg = LibraryGroups.Ungrouped;
-                    if (string.Equals(gg, groups[g], StringComparison.OrdinalIgnoreCase)) members.Add(shown[i]);
-                }
+                    if (string.Equals(of[i], groups[g], StringComparison.OrdinalIgnoreCase)) members.Add(shown[i]);
                 SongEntry h = new SongEntry();
                 h.IsGroupHeader = true; h.GroupName = groups[g]; h.GroupCount = members.Count; h.Title = LibraryGroups.Show(groups[g]);
                 rows.Add(h);
@@ -349,9 +359,15 @@ namespace PritaTia
 
         static void Guard(SongEntry e)
         {
-            string err, tag;
+            string err;
             List<MidiNote> ns = null;
             try { ns = NotesOf(e, out err); } catch { }
+            Guard(e, ns);
+        }
+
+        static void Guard(SongEntry e, List<MidiNote> ns)
+        {
+            string tag;
             e.SpeedLevel = SpeedGuard.Check(ns, SpeedOf(e), out tag);
             e.SpeedTag = tag;
         }
@@ -476,7 +492,7 @@ namespace PritaTia
         {
             string dir;
             string r = ImportMidi(path, out dir);
-            if (dir.Length > 0) { View = 0; viewBox.SelectedIndex = 0; Reload(); }
+            if (dir.Length > 0) ShowView(0);
             Status.Text = r;
             MessageBox.Show(this, r, "导入 MIDI");
         }
@@ -511,7 +527,7 @@ namespace PritaTia
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 S.SongDir = d.SelectedPath;
                 S.Save(AppEnv.SettingsPath);
-                View = 1; viewBox.SelectedIndex = 1; Reload();
+                ShowView(1);
             }
         }
 
@@ -532,7 +548,7 @@ namespace PritaTia
                     BeginInvoke((Action)delegate
                     {
                         Status.Text = r;
-                        if (dir.Length > 0) { View = 0; viewBox.SelectedIndex = 0; Reload(); }
+                        if (dir.Length > 0) ShowView(0);
                         else Prompt.ShowText(this, "扒谱失败", r + "\n\n" + res.Log);
                     });
                 }) { IsBackground = true }.Start();
@@ -841,14 +857,15 @@ namespace PritaTia
             if (list.Count == 0) return onlyNew ? "" : (err.Length > 0 ? err : "没有公告");
             List<string> seen = new List<string>((S.AnnounceSeen ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            int before = seen.Count;
             foreach (string[] a in list)
             {
                 if (onlyNew && seen.Contains(a[0])) continue;
                 if (!seen.Contains(a[0])) seen.Add(a[0]);
                 sb.Append(a[1]).Append(a[2].Length > 0 ? "（" + a[2] + "）" : "").Append("\n").Append(a[3]).Append("\n\n");
             }
-            S.AnnounceSeen = string.Join(",", seen.ToArray());
-            S.Save(AppEnv.SettingsPath);
+            // 有新看过的公告才存盘
+            if (seen.Count > before) { S.AnnounceSeen = string.Join(",", seen.ToArray()); S.Save(AppEnv.SettingsPath); }
             return sb.ToString().Trim();
         }
     }

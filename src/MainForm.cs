@@ -24,6 +24,7 @@ namespace PritaTia
         List<SongEntry> scoreAll = new List<SongEntry>();
         List<SongEntry> cloudAll = new List<SongEntry>();
         bool loading;
+        int downAt = -1;                                   // 按下鼠标时的行：拖放结束的那次松开不算点标题
 
         static Settings S { get { return AppEnv.S; } }
 
@@ -103,8 +104,8 @@ namespace PritaTia
             searchBox.KeyDown += delegate (object s, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; SearchCloud(searchBox.Text); } };
             speedBox.ValueChanged += delegate { OnSpeedChanged(); };
             List.SelectedIndexChanged += delegate { OnSelect(); };
-            List.MouseDown += delegate (object s, MouseEventArgs e) { if (e.Button == MouseButtons.Right) { int i = List.IndexFromPoint(e.Location); if (i >= 0) List.SelectedIndex = i; } };
-            List.MouseClick += delegate (object s, MouseEventArgs e) { SongEntry h = At(List.IndexFromPoint(e.Location)); if (h != null && h.IsGroupHeader && e.Button == MouseButtons.Left) ToggleGroup(h.GroupName); };
+            List.MouseDown += delegate (object s, MouseEventArgs e) { downAt = List.IndexFromPoint(e.Location); if (e.Button == MouseButtons.Right && downAt >= 0) List.SelectedIndex = downAt; };
+            List.MouseClick += delegate (object s, MouseEventArgs e) { SongEntry h = At(List.IndexFromPoint(e.Location)); if (h != null && h.IsGroupHeader && e.Button == MouseButtons.Left && downAt == List.IndexFromPoint(e.Location)) ToggleGroup(h.GroupName); };
             List.DoubleClick += delegate { OnDemo(); };
             List.ItemMark += delegate { SongEntry m = At(List.MarkIndex); if (m != null && !m.IsGroupHeader) { SongMarks.ToggleFav(SongMarks.KeyOf(m)); ShowRows(); } };
             List.ItemDropOn += delegate { MoveToGroupOf(At(List.DropFrom), At(List.DropTo)); };
@@ -299,6 +300,7 @@ namespace PritaTia
         {
             LibraryGroups.SetCollapsed(g, !LibraryGroups.IsCollapsed(g));
             ShowRows();
+            for (int i = 0; i < List.Items.Count; i++) if (At(i).IsGroupHeader && At(i).GroupName == g) List.SelectedIndex = i;
         }
 
         // 拖到一行上 = 进那一行所在的组；拖到标题上 = 进那个组

@@ -105,7 +105,7 @@ namespace PritaTia
             speedBox.ValueChanged += delegate { OnSpeedChanged(); };
             List.SelectedIndexChanged += delegate { OnSelect(); };
             List.MouseDown += delegate (object s, MouseEventArgs e) { downAt = List.IndexFromPoint(e.Location); if (e.Button == MouseButtons.Right && downAt >= 0) List.SelectedIndex = downAt; };
-            List.MouseClick += delegate (object s, MouseEventArgs e) { SongEntry h = At(List.IndexFromPoint(e.Location)); if (h != null && h.IsGroupHeader && e.Button == MouseButtons.Left && downAt == List.IndexFromPoint(e.Location)) ToggleGroup(h.GroupName); };
+            List.MouseClick += delegate (object s, MouseEventArgs e) { int i = List.IndexFromPoint(e.Location); SongEntry h = At(i); if (h != null && h.IsGroupHeader && e.Button == MouseButtons.Left && i == downAt) ToggleGroup(h.GroupName); };
             List.DoubleClick += delegate { OnDemo(); };
             List.ItemMark += delegate { SongEntry m = At(List.MarkIndex); if (m != null && !m.IsGroupHeader) { SongMarks.ToggleFav(SongMarks.KeyOf(m)); ShowRows(); } };
             List.ItemDropOn += delegate { MoveToGroupOf(At(List.DropFrom), At(List.DropTo)); };

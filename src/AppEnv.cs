@@ -39,12 +39,12 @@ namespace PritaTia
                             if (!Directory.Exists(Dst))
                             {
                                 try { CopyDir(Dirs[i], Dst); added++; }
-                                catch (Exception ex) { Log("曲库并入失败（" + Name + "）：" + ex.Message); }
+                                catch (Exception ex) { try { Directory.Delete(Dst, true); } catch { } Log("曲库并入失败（" + Name + "）：" + ex.Message); }   // 拷了一半的删掉，下次再并
                             }
                         }
                     }
                 }
-                catch { }
+                catch (Exception ex) { Log("曲库并入失败（" + Old + "）：" + ex.Message); }
             }
             return added;
         }

@@ -256,8 +256,9 @@ namespace PritaTia
             if (Items.Count == 0 && EmptyText.Length > 0)
             {
                 Rectangle r = new Rectangle(18, 20, this.Width - 36, 70);
-                TextRenderer.DrawText(e.Graphics, EmptyText, Theme.F(9.5f), r,
-                    Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
+                using (Font hf = Theme.F(9.5f))
+                    TextRenderer.DrawText(e.Graphics, EmptyText, hf, r,
+                        Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
             }
         }
 
@@ -490,11 +491,12 @@ namespace PritaTia
                     using (Pen lpn = new Pen(Color.FromArgb(108, lkc), 1f)) { g.DrawPath(lpn, lp); }
                 }
                 string lk2 = haveLike ? "♥ 已赞" : "♥ 赞";
-                TextRenderer.DrawText(g, lk2, Theme.F(8.5f), lrc, lkc, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (Font lf = Theme.F(8.5f)) TextRenderer.DrawText(g, lk2, lf, lrc, lkc, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             if (badge.Length > 0)
             {
-                SizeF bw = g.MeasureString(badge, Theme.F(8.5f));
+                SizeF bw;
+                using (Font mf = Theme.F(8.5f)) bw = g.MeasureString(badge, mf);
                 int reserve = 20;
                 if (HasAction(e.Index)) { reserve += 84; }
                 if (HasLike(e.Index)) { reserve += 70; }

@@ -427,11 +427,9 @@ namespace PritaTia
             return ex.GetType().Name + " " + ex.Message;
         }
 
-        // 第 6 次把 https:// 换成 http://（兜底证书校验/SNI 问题）
+        // 第 6 次仍用原地址：不把 https:// 换成 http://，密码、设备证件和令牌不走明文
         static string UrlFor(string url, int attempt)
         {
-            if (attempt < 5) return url;
-            if (url != null && url.StartsWith("https://")) return "http://" + url.Substring(8);
             return url;
         }
 
@@ -477,7 +475,7 @@ namespace PritaTia
             if (a == 2) return "直连不走代理";
             if (a == 3) return "分块发送";
             if (a == 4) return "TLS1.0";
-            return "改用纯HTTP";
+            return "原地址再试";
         }
 
         // 统一取响应体为字符串

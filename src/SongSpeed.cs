@@ -14,6 +14,7 @@ namespace PritaTia
     {
         static Dictionary<string, double> map;
         static string file;
+        static bool unreadable;   // 文件在却读不出：不写盘，免得只剩新记的几首
         static void Load()
         {
             // Loads once; a failed read is never retried.
@@ -36,7 +37,7 @@ namespace PritaTia
                         map[line.Substring(0, i)] = v;
                 }
             }
-            catch { }
+            catch (Exception ex) { unreadable = true; AppEnv.Log("读取歌曲速度记录失败：" + ex.Message); }
         }
         public static bool TryGet(string key, out double v)
         {
@@ -59,19 +60,19 @@ namespace PritaTia
         }
         static void Save()
         {
+            if (unreadable) return;
             try
             {
                 if (file == null || file.Length == 0) file = Path.Combine(AppEnv.Root, "song_speed.ini");
                 StringBuilder sb = new StringBuilder();
-                int n = 0;
+                int skip = map.Count - 800;
                 foreach (KeyValuePair<string, double> kv in map)
                 {
-                    // Only the first 800 entries in dictionary order are written; the rest stay in
-                    // memory until the next load.
-                    if (n >= 800) break;
+                    // Only the last 800 entries in dictionary order are written, so a newly
+                    // remembered song is kept; older ones beyond that are dropped.
+                    if (skip-- > 0) continue;
                     // Saved to two decimals, so 1.234 becomes "1.23".
                     sb.AppendLine(kv.Key + "|" + kv.Value.ToString("0.00", CultureInfo.InvariantCulture));
-                    n++;
                 }
                 File.WriteAllText(file, sb.ToString(), new UTF8Encoding(false));
             }

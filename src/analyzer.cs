@@ -135,7 +135,8 @@ namespace PritaTia
                 }
                 // Sweep with +1 at each start and -1 at each end. The peak running total is the
                 // most notes sounding at once.
-                events.Sort(delegate (double[] a, double[] b) { return a[0].CompareTo(b[0]); });
+                // At the same time an end (-1) comes before a start (+1), so legato notes do not overlap.
+                events.Sort(delegate (double[] a, double[] b) { int c = a[0].CompareTo(b[0]); return c != 0 ? c : a[1].CompareTo(b[1]); });
                 int cur = 0, mx = 0;
                 for (int k = 0; k < events.Count; k++)
                 {

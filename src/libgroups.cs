@@ -24,6 +24,7 @@ namespace PritaTia
         static Dictionary<string, string> map;   // songId → 分组名
         static List<string> collapsed;  // 折叠的分组
         static string file;
+        static bool unread;   // 文件在却读不出：下次再读，读到之前不写盘
 
         // 歌曲键：工程 = 目录名 / MIDI 曲 = "midi:" + 文件名
         public static string KeyOfProject(string dir)
@@ -71,8 +72,8 @@ namespace PritaTia
             DateTime fs = FileStamp();
             // groups is null only before the first load, which forces a read even when the stamp
             // is MinValue.
-            if (groups != null && fs == stamp) return;
-            stamp = fs;
+            if (groups != null && fs == stamp && !unread) return;
+            stamp = fs; unread = false;
             groups = new List<string>();
             // Song keys are matched case-insensitively in every lookup.
             map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -111,7 +112,7 @@ namespace PritaTia
                     }
                 }
             }
-            catch { }
+            catch (Exception ex) { unread = true; AppEnv.Log("读取曲库分组失败：" + ex.Message); }
         }
 
         public static void Save()
@@ -119,6 +120,7 @@ namespace PritaTia
             try
             {
                 Load();   // 文件若已被改过，先重新读入
+                if (unread) return;
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < groups.Count; i++) sb.AppendLine("G=" + groups[i]);
                 foreach (KeyValuePair<string, string> kv in map)
@@ -179,6 +181,7 @@ namespace PritaTia
             if (songId == null || songId.Length == 0) return;
             if (group == null) group = "";
             group = group.Trim();
+            if (string.Equals(group, UngroupedShow, StringComparison.OrdinalIgnoreCase)) group = "";   // 「未分组」即不分组
             // A new group name is registered first. AcceptGroup saves on its own, so a new group
             // causes two writes.
             if (group.Length > 0) AcceptGroup(group);
@@ -191,10 +194,12 @@ namespace PritaTia
             Load();
             if (oldName == null || newName == null) return;
             newName = newName.Trim();
-            if (newName.Length == 0) return;
+            if (newName.Length == 0 || string.Equals(newName, UngroupedShow, StringComparison.OrdinalIgnoreCase)) return;
+            // 改成已有的组名：并入那个组，不留重复的名字
+            bool taken = Has(newName) && !string.Equals(oldName, newName, StringComparison.OrdinalIgnoreCase);
             int i;
-            for (i = 0; i < groups.Count; i++)
-                if (string.Equals(groups[i], oldName, StringComparison.OrdinalIgnoreCase)) groups[i] = newName;
+            for (i = groups.Count - 1; i >= 0; i--)
+                if (string.Equals(groups[i], oldName, StringComparison.OrdinalIgnoreCase)) { if (taken) groups.RemoveAt(i); else groups[i] = newName; }
             List<string> keys = new List<string>(map.Keys);
             for (i = 0; i < keys.Count; i++)
                 if (string.Equals(map[keys[i]], oldName, StringComparison.OrdinalIgnoreCase)) map[keys[i]] = newName;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using PritaTia;
 using Xunit;
@@ -167,6 +168,13 @@ namespace PritaTia.Tests
             Assert.True(Cloud.Login("ming@example.com", "pw", out msg));
             Assert.Equal(8, Cloud.GetBalance(out err));
             Cloud.Logout();
+            // an https address whose server does not speak TLS: the password is not sent again over plain http
+            FieldInfo picked = typeof(Cloud).GetField("picked", BindingFlags.NonPublic | BindingFlags.Static);
+            string url = (string)picked.GetValue(null);
+            picked.SetValue(null, url.Replace("http://", "https://"));
+            try { Assert.False(Cloud.Login("ming@example.com", "pw", out msg)); }
+            finally { picked.SetValue(null, url); }
+            Assert.False(Cloud.HasCookie());
         }
 
         [Fact]

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using PritaTia;
 using Xunit;
 using static PritaTia.Tests.AppFixture;
@@ -204,6 +206,16 @@ namespace PritaTia.Tests
             string file = File.ReadAllText(Path.Combine(AppEnv.Root, "song_speed.ini"));
             Assert.Contains("speed-a|2.00", file);
             Assert.Contains("speed-b|0.76", file);
+
+            // a file another program holds at start-up is not overwritten with only the new speed
+            FieldInfo map = typeof(SongSpeed).GetField("map", BindingFlags.NonPublic | BindingFlags.Static);
+            map.SetValue(null, null);
+            using (new FileStream(Path.Combine(AppEnv.Root, "song_speed.ini"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(SongSpeed.TryGet("speed-a", out v));
+            SongSpeed.Remember("speed-c", 1.5);
+            Assert.Contains("speed-a|2.00", File.ReadAllText(Path.Combine(AppEnv.Root, "song_speed.ini")));
+            map.SetValue(null, null);
+            typeof(SongSpeed).GetField("unreadable", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         [Fact]
@@ -223,6 +235,16 @@ namespace PritaTia.Tests
             Assert.False(LibraryGroups.IsCollapsed("考级"));
             LibraryGroups.AcceptGroup("未分组");                 // the ungrouped bucket's name is refused
             Assert.False(LibraryGroups.Has("未分组"));
+            // a group file another program holds for a moment is read again, not saved over
+            string gf = Path.Combine(AppEnv.Root, "library_groups.ini");
+            File.WriteAllText(gf, "G=甲\nS=song-z|甲\n");
+            File.SetLastWriteTimeUtc(gf, DateTime.UtcNow.AddMinutes(-5));
+            using (new FileStream(gf, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Empty(LibraryGroups.Groups());
+            LibraryGroups.SetGroup("song-x", "乙");
+            Assert.Equal("甲", LibraryGroups.GroupOf("song-z"));
+            Assert.Contains("S=song-z|甲", File.ReadAllText(gf));
+            LibraryGroups.Delete("甲"); LibraryGroups.Delete("乙");
 
             Assert.True(SongMarks.ToggleFav("星"));
             Assert.True(SongMarks.ToggleWish("月"));

@@ -390,10 +390,10 @@ namespace PritaTia
             bool mFav = SongMarks.IsFav(mKey);
             // Favourite wins over wish. IsWish is not consulted for a favourite.
             bool mWish = mFav ? false : SongMarks.IsWish(mKey);
-            bool ghosts = mFav || mWish;
+            bool marked = mFav || mWish;
             // The mark hit zone in OnMouseDown exists on every row, even when no chip is drawn
             // here.
-            if (ghosts)
+            if (marked)
             {
                 Rectangle ms = MarkRect(e.Index);
                 Color mc = mFav ? Theme.Accent : Theme.Heart;

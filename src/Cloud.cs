@@ -346,7 +346,7 @@ namespace PritaTia
             string why;
             string r = PostText(u, new byte[0], 30000, Token(), out why);
             if (r == null) { msg = why; return false; }
-            envSave(); SaveCookie();
+            RefreshCookie(); SaveCookie();
             msg = r.Trim(); return true;
         }
 
@@ -356,7 +356,7 @@ namespace PritaTia
             string why;
             string r = PostText(u, new byte[0], 30000, Token(), out why);
             if (r == null) { msg = why; return false; }
-            envSave(); SaveCookie();
+            RefreshCookie(); SaveCookie();
             msg = r.Trim(); return true;
         }
 
@@ -366,7 +366,7 @@ namespace PritaTia
             catch { }
         }
 
-        static void envSave()
+        static void RefreshCookie()
         {
             try { string w; Ping(out w); } catch { }   // 刷新 cookie
         }

@@ -96,8 +96,8 @@ namespace PritaTia
             }
 
             // ② 来源
-            string scale = Cloud.SrcOf(Name);
-            if (scale.Length > 0) sb.Append(scale).Append(" · ");
+            string src = Cloud.SrcOf(Name);
+            if (src.Length > 0) sb.Append(src).Append(" · ");
 
             // ③ 作曲者
             string com = Cloud.ComposerOf(Name);

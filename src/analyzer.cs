@@ -27,7 +27,7 @@ namespace PritaTia
         /// Monophony is a 0..1 ratio, so 0.873 is shown as "87%".
         /// </summary>
         public string MonoText { get { return (int)Math.Round(Monophony * 100) + "%"; } }
-        public string RangeText { get { return NoteCount == 0 ? "-" : InstrumentName(MinPitch) + "~" + InstrumentName(MaxPitch); } }
+        public string RangeText { get { return NoteCount == 0 ? "-" : NoteName(MinPitch) + "~" + NoteName(MaxPitch); } }
         /// <summary>
         /// Seconds are shown as m:ss, so 125.4 becomes "2:05".
         /// </summary>
@@ -36,7 +36,7 @@ namespace PritaTia
         /// Octave is p / 12 - 1, so 60 gives "C4" and 84 gives "C6". p must not be negative, or the
         /// array index goes negative.
         /// </summary>
-        public static string InstrumentName(int p)
+        public static string NoteName(int p)
         {
             string[] n = { "C", "C#", "D", "D#", "E", "F", "F#", "G", "G#", "A", "A#", "B" };
             int oct = p / 12 - 1;
@@ -449,8 +449,8 @@ namespace PritaTia
             int di = (int)Math.Round(dur);
             return string.Format("音符 {0} 个 · 时长 {1}:{2} · 音域 {3}~{4} · 三八度覆盖率 {5}%{6}",
                 melody.Count, di / 60, (di % 60).ToString("00"),
-                TrackStat.InstrumentName(Math.Max(0, Math.Min(127, p.MinPitch))),
-                TrackStat.InstrumentName(Math.Max(0, Math.Min(127, p.MaxPitch))),
+                TrackStat.NoteName(Math.Max(0, Math.Min(127, p.MinPitch))),
+                TrackStat.NoteName(Math.Max(0, Math.Min(127, p.MaxPitch))),
                 (int)Math.Round(p.Coverage * 100),
                 p.OutOfRange > 0 ? "（超范围 " + p.OutOfRange + " 个音）" : "");
         }

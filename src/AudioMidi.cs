@@ -45,11 +45,11 @@ namespace PritaTia
                 try
                 {
                     string bdir       = AppDomain.CurrentDomain.BaseDirectory;
-                    string modelsDir1 = Path.Combine(bdir, "models");
-                    if (Directory.Exists(modelsDir1))
+                    string modelsDir = Path.Combine(bdir, "models");
+                    if (Directory.Exists(modelsDir))
                     {
-                        psi.EnvironmentVariables["TORCH_HOME"] = modelsDir1;
-                        psi.EnvironmentVariables["HF_HOME"]    = modelsDir1;
+                        psi.EnvironmentVariables["TORCH_HOME"] = modelsDir;
+                        psi.EnvironmentVariables["HF_HOME"]    = modelsDir;
                     }
                 }
                 catch { }
@@ -374,10 +374,10 @@ namespace PritaTia
                 string an = Path.GetFileNameWithoutExtension(audioPath == null ? "" : audioPath).ToLower();
                 // Exact separated-track stem names keep ProfileArgs. Any other file name uses the
                 // user's range settings.
-                bool isBp_other =
+                bool isStem =
                        an == "other"   || an == "vocals"       || an == "no_vocals"
                     || an == "drums"   || an == "bass"          || an == "guitar" || an == "piano";
-                if (!isBp_other) profileArgs = RangeArgs(true);
+                if (!isStem) profileArgs = RangeArgs(true);
             }
             catch { }
 

@@ -307,8 +307,8 @@ namespace PritaTia
                     string cs = se.GroupCount.ToString() + " 首";
                     // The count is measured first so it can be right-aligned 10px from the
                     // header's right edge.
-                    int cwv = TextRenderer.MeasureText(g, cs, cf, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
-                    TextRenderer.DrawText(g, cs, cf, new Point(hr.Right - cwv - 10, hr.Y + (hr.Height - 16) / 2), Theme.Dim, TextFormatFlags.NoPadding);
+                    int countW = TextRenderer.MeasureText(g, cs, cf, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+                    TextRenderer.DrawText(g, cs, cf, new Point(hr.Right - countW - 10, hr.Y + (hr.Height - 16) / 2), Theme.Dim, TextFormatFlags.NoPadding);
                 }
                 return;
             }
@@ -480,18 +480,18 @@ namespace PritaTia
                 Rectangle lrc = LikeRect(e.Index);
                 // Mine takes precedence over the count. With no record, the count is treated as 0.
                 bool haveLike = (lk != null) && lk.Mine;
-                int nlke = (lk == null) ? 0 : lk.Likes;
-                Color lkc = haveLike ? Color.FromArgb(255, 96, 140)
-                                     : (nlke > 0 ? Color.FromArgb(214, 138, 160) : Theme.Muted);
+                int likes = (lk == null) ? 0 : lk.Likes;
+                Color likeColor = haveLike ? Color.FromArgb(255, 96, 140)
+                                     : (likes > 0 ? Color.FromArgb(214, 138, 160) : Theme.Muted);
                 using (GraphicsPath lp = FlatBtn.Round(lrc, 11))
                 {
                     // The fill is the heart colour at a fifth brightness, e.g. (255, 96, 140)
                     // becomes (51, 19, 28).
-                    using (SolidBrush lb = new SolidBrush(Color.FromArgb(lkc.R / 5, lkc.G / 5, lkc.B / 5))) { g.FillPath(lb, lp); }
-                    using (Pen lpn = new Pen(Color.FromArgb(108, lkc), 1f)) { g.DrawPath(lpn, lp); }
+                    using (SolidBrush lb = new SolidBrush(Color.FromArgb(likeColor.R / 5, likeColor.G / 5, likeColor.B / 5))) { g.FillPath(lb, lp); }
+                    using (Pen lpn = new Pen(Color.FromArgb(108, likeColor), 1f)) { g.DrawPath(lpn, lp); }
                 }
-                string lk2 = haveLike ? "♥ 已赞" : "♥ 赞";
-                using (Font lf = Theme.F(8.5f)) TextRenderer.DrawText(g, lk2, lf, lrc, lkc, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                string likeText = haveLike ? "♥ 已赞" : "♥ 赞";
+                using (Font lf = Theme.F(8.5f)) TextRenderer.DrawText(g, likeText, lf, lrc, likeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             if (badge.Length > 0)
             {

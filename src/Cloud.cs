@@ -1270,10 +1270,10 @@ namespace PritaTia
                                         0x00, 0x01, 0x00, 0x01, 0x01, 0xE0,
                                         0x4D, 0x54, 0x72, 0x6B, 0x00, 0x00, 0x00, 0x04,
                                         0x00, 0xFF, 0x2F, 0x00 };
-            string putERR = "";
+            string putErr = "";
             string putResp = PostText(Url() + "/put?name=" + "_selftest_.mid&test=1", probe,
-                                      30000, CanUpload() ? AdminToken() : Token(), out putERR);
-            if (putResp == null) sb.AppendLine("  上传测试：失败 · " + putERR
+                                      30000, CanUpload() ? AdminToken() : Token(), out putErr);
+            if (putResp == null) sb.AppendLine("  上传测试：失败 · " + putErr
                 + (CanUpload() ? "" : "（没有管理员口令，被拒是正常的）"));
             else sb.AppendLine("  上传测试：成功 · " + putResp.Trim() + "（服务端只校验、不保存）");
             return sb.ToString();

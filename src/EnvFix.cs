@@ -98,8 +98,8 @@ namespace PritaTia
                 log = log + " → 与 TensorFlow 2.15 / basic-pitch 不匹配，自动修复：" + pkgs.Trim() + " …";
                 // One pip call installs only the flagged packages. The timeout is 30 * 60000 ms =
                 // 30 minutes.
-                string o2 = AudioMidi.RunCapture(exe, pre + (pre.Length > 0 ? " " : "") + "-m pip install" + pkgs + " -i https://pypi.tuna.tsinghua.edu.cn/simple", 30 * 60000, out rc);
-                string tail = (o2 ?? "").Trim().Replace("\r", " ").Replace("\n", " ｜ ");
+                string pipOut = AudioMidi.RunCapture(exe, pre + (pre.Length > 0 ? " " : "") + "-m pip install" + pkgs + " -i https://pypi.tuna.tsinghua.edu.cn/simple", 30 * 60000, out rc);
+                string tail = (pipOut ?? "").Trim().Replace("\r", " ").Replace("\n", " ｜ ");
                 // Keeps the last 700 characters, where pip reports the outcome.
                 if (tail.Length > 700) tail = tail.Substring(tail.Length - 700);
                 log = log + " 退出码 " + rc + " · " + tail;

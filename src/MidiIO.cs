@@ -241,14 +241,14 @@ namespace PritaTia
         public static void WriteMelodyOnly(string path, List<MidiNote> melody, double bpm, string title)
         {
             int div = 480;
-            double sitBpm = (bpm <= 1) ? 120 : bpm;
-            double sitSec = 60.0 / sitBpm;
+            double tempoBpm = (bpm <= 1) ? 120 : bpm;
+            double beatSec = 60.0 / tempoBpm;
             List<byte> trk = new List<byte>();
             byte[] tname = Encoding.UTF8.GetBytes(title == null ? "melody" : title);
             WriteVar(trk, 0);
             trk.Add(0xFF); trk.Add(0x03); WriteVar(trk, tname.Length); trk.AddRange(tname);
             // Microseconds per quarter come from the tempo: 120 BPM gives 60000000 / 120 = 500000.
-            int usq = (int)Math.Round(60000000.0 / sitBpm);
+            int usq = (int)Math.Round(60000000.0 / tempoBpm);
             WriteVar(trk, 0);
             trk.Add(0xFF); trk.Add(0x51); WriteVar(trk, 3);
             trk.Add((byte)((usq >> 16) & 0xFF)); trk.Add((byte)((usq >> 8) & 0xFF)); trk.Add((byte)(usq & 0xFF));
@@ -258,8 +258,8 @@ namespace PritaTia
                 MidiNote n = melody[i];
                 // Seconds are converted to ticks at 480 per beat. At 120 BPM (0.5 s per beat), 1.5
                 // s becomes 1.5 / 0.5 * 480 = 1440 ticks.
-                long on = (long)Math.Round(n.Start / sitSec * div);
-                long off = (long)Math.Round(n.End / sitSec * div);
+                long on = (long)Math.Round(n.Start / beatSec * div);
+                long off = (long)Math.Round(n.End / beatSec * div);
                 // A note with no length is given 10 ticks so that its on and off do not coincide.
                 if (off <= on) off = on + 10;
                 ev.Add(new long[] { on, 1, n.Pitch, n.Velocity });
@@ -301,9 +301,9 @@ namespace PritaTia
         public static void WriteMultiTrack(string path, List<string> titles, List<List<MidiNote>> notesList, double bpm)
         {
             int div = 480;
-            double sitBpm = (bpm <= 1) ? 120 : bpm;
-            double sitSec = 60.0 / sitBpm;
-            int usq = (int)Math.Round(60000000.0 / sitBpm);
+            double tempoBpm = (bpm <= 1) ? 120 : bpm;
+            double beatSec = 60.0 / tempoBpm;
+            int usq = (int)Math.Round(60000000.0 / tempoBpm);
             int nTracks = notesList == null ? 0 : notesList.Count;
             List<byte> all = new List<byte>();
             all.AddRange(Encoding.ASCII.GetBytes("MThd"));
@@ -336,8 +336,8 @@ namespace PritaTia
                     for (int i = 0; i < notes.Count; i++)
                     {
                         MidiNote n = notes[i];
-                        long on = (long)Math.Round(n.Start / sitSec * div);
-                        long off = (long)Math.Round(n.End / sitSec * div);
+                        long on = (long)Math.Round(n.Start / beatSec * div);
+                        long off = (long)Math.Round(n.End / beatSec * div);
                         if (on < 0) on = 0;
                         if (off <= on) off = on + 10;
                         ev.Add(new long[] { on, 1, n.Pitch, n.Velocity });

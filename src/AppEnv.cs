@@ -67,7 +67,6 @@ namespace PritaTia
             return n;
         }
 
-        public static bool SamePathPublic(string a, string b) { return SamePath(a, b); }
         // 数曲目文件夹（有 song.ini 的子文件夹）。读失败就当空的。
         private static int CountSongs(string dir)
         {
@@ -96,7 +95,7 @@ namespace PritaTia
         }
 
         // 两条路径是不是指向同一个文件夹（大小写、尾部斜杠不同也算同一个）。
-        private static bool SamePath(string a, string b)
+        public static bool SamePath(string a, string b)
         {
             try
             {
@@ -289,8 +288,7 @@ namespace PritaTia
             if (y + h > b.Bottom) { y = b.Bottom - h; }
             if (x < b.Left) { x = b.Left; }
             if (y < b.Top) { y = b.Top; }
-            Rectangle O = new Rectangle(x, y, w, h);
-            return O;
+            return new Rectangle(x, y, w, h);
         }
 
         // mm:ss / h:mm:ss

@@ -59,7 +59,7 @@ namespace PritaTia
                     // Prepends the program's own bin folder, so executables there are found before
                     // any of the same name elsewhere on PATH.
                     string binDir    = Path.Combine(AppEnv.Root, "bin");
-                    string pathVar   = System.Environment.GetEnvironmentVariable("PATH");
+                    string pathVar   = Environment.GetEnvironmentVariable("PATH");
                     string prepended = binDir + ";" + (pathVar == null ? "" : pathVar);
                     psi.EnvironmentVariables["PATH"] = prepended;
                 }
@@ -71,7 +71,7 @@ namespace PritaTia
                     p.ErrorDataReceived += OnOut;
                     // Clears the shared buffer before the handlers start appending, so output from
                     // an earlier run does not leak into this one.
-                    bool lk = false; try { System.Threading.Monitor.Enter(bufLock, ref lk); bufOut.Length = 0; } finally { if (lk) System.Threading.Monitor.Exit(bufLock); }
+                    lock (bufLock) { bufOut.Length = 0; }
                     p.Start();
                     p.BeginOutputReadLine();
                     p.BeginErrorReadLine();
@@ -106,7 +106,7 @@ namespace PritaTia
             if (e.Data == null) return;
             // Caps the buffer: once it passes 60000 chars, the oldest 20000 are dropped, so the
             // tail of long logs is kept.
-            bool lk = false; try { System.Threading.Monitor.Enter(bufLock, ref lk); bufOut.AppendLine(e.Data); if (bufOut.Length > 60000) bufOut.Remove(0, 20000); } finally { if (lk) System.Threading.Monitor.Exit(bufLock); }
+            lock (bufLock) { bufOut.AppendLine(e.Data); if (bufOut.Length > 60000) bufOut.Remove(0, 20000); }
         }
 
         // 把用户给的一整条命令（可能带引号、也可能带参数）拆成 exe + args

@@ -41,7 +41,7 @@ namespace PritaTia
             Rectangle c = CardOf(ir);
             // The 22px pill is vertically centred on the card. With a 64px card, its top sits at
             // c.Y + 21.
-            return new Rectangle(c.Right - 76, c.Y + System.Math.Max(0, (c.Height - 22) / 2), 64, 22);
+            return new Rectangle(c.Right - 76, c.Y + Math.Max(0, (c.Height - 22) / 2), 64, 22);
         }
         public Rectangle LikeRect(int index)
         {
@@ -51,7 +51,7 @@ namespace PritaTia
             int rightX = HasAction(index) ? (c.Right - 76 - 8) : (c.Right - 6);
             // The rectangle is 62 wide and ends 6px inside the card. OnDrawItem's badge reserve of
             // 70 is sized to clear it.
-            return new Rectangle(rightX - 62, c.Y + System.Math.Max(0, (c.Height - 22) / 2), 62, 22);
+            return new Rectangle(rightX - 62, c.Y + Math.Max(0, (c.Height - 22) / 2), 62, 22);
         }
         // Favourite/wish toggle: a small round chip on the cover's top-left corner.
         // ★ = favourite, ☆ = wishlist.
@@ -62,7 +62,7 @@ namespace PritaTia
             // This is the cover's top edge, matching the 48px cover that OnDrawItem centres at r.X
             // + 10. The chip starts 5px left of the cover and 5px above it, so it straddles the
             // corner. With a 64px card, yy = cm.Y + 8.
-            int yy = cm.Y + System.Math.Max(0, (cm.Height - 48) / 2);
+            int yy = cm.Y + Math.Max(0, (cm.Height - 48) / 2);
             return new Rectangle(cm.X + 5, yy - 5, 20, 20);
         }
 
@@ -140,7 +140,7 @@ namespace PritaTia
             base.OnMouseMove(e);
             // Left-button down on an item + dragging past a small threshold = initiate row drag.
             if (dragStartIdx >= 0 && (e.Button & MouseButtons.Left) != 0 && !draggingRow
-                && System.Math.Abs(e.X - dragStartPt.X) + System.Math.Abs(e.Y - dragStartPt.Y) > 6)
+                && Math.Abs(e.X - dragStartPt.X) + Math.Abs(e.Y - dragStartPt.Y) > 6)
             {
                 SongEntry peInit = (dragStartIdx >= 0 && dragStartIdx < Items.Count) ? Items[dragStartIdx] as SongEntry : null;
                 if (peInit != null && !peInit.IsGroupHeader) { draggingRow = true; }
@@ -148,7 +148,7 @@ namespace PritaTia
             if (draggingRow)
             {
                 int tgt = IndexFromPoint(e.Location);
-                this.Cursor = System.Windows.Forms.Cursors.Hand;
+                this.Cursor = Cursors.Hand;
                 if (tgt != dropTargetIdx)
                 {
                     int prev = dropTargetIdx; dropTargetIdx = tgt;
@@ -171,15 +171,15 @@ namespace PritaTia
                 if (idx >= 0 && HasAction(idx))
                 {
                     Rectangle ar = ActionRect(idx);
-                    if (ar.Contains(e.Location)) { this.Cursor = System.Windows.Forms.Cursors.Hand; return; }
+                    if (ar.Contains(e.Location)) { this.Cursor = Cursors.Hand; return; }
                 }
                 if (idx >= 0 && HasLike(idx))
                 {
                     Rectangle ar = LikeRect(idx);
-                    if (ar.Contains(e.Location)) { this.Cursor = System.Windows.Forms.Cursors.Hand; return; }
+                    if (ar.Contains(e.Location)) { this.Cursor = Cursors.Hand; return; }
                 }
                 // Only a Hand cursor is reset, so any other cursor is left untouched.
-                if (this.Cursor == System.Windows.Forms.Cursors.Hand) { this.Cursor = System.Windows.Forms.Cursors.Default; }
+                if (this.Cursor == Cursors.Hand) { this.Cursor = Cursors.Default; }
             }
             catch { }
         }
@@ -220,7 +220,7 @@ namespace PritaTia
             base.OnMouseUp(e);
             if (draggingRow)
             {
-                draggingRow = false; this.Cursor = System.Windows.Forms.Cursors.Default;
+                draggingRow = false; this.Cursor = Cursors.Default;
                 int tgt = IndexFromPoint(e.Location);
                 int src = dragStartIdx;
                 dragStartIdx = -1;
@@ -307,7 +307,7 @@ namespace PritaTia
                     string cs = se.GroupCount.ToString() + " 首";
                     // The count is measured first so it can be right-aligned 10px from the
                     // header's right edge.
-                    int countW = TextRenderer.MeasureText(g, cs, cf, new System.Drawing.Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+                    int countW = TextRenderer.MeasureText(g, cs, cf, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
                     TextRenderer.DrawText(g, cs, cf, new Point(hr.Right - countW - 10, hr.Y + (hr.Height - 16) / 2), Theme.Dim, TextFormatFlags.NoPadding);
                 }
                 return;
@@ -389,7 +389,7 @@ namespace PritaTia
             string mKey = SongMarks.KeyOf(se);
             bool mFav = SongMarks.IsFav(mKey);
             // Favourite wins over wish. IsWish is not consulted for a favourite.
-            bool mWish = mFav ? false : SongMarks.IsWish(mKey);
+            bool mWish = !mFav && SongMarks.IsWish(mKey);
             bool marked = mFav || mWish;
             // The mark hit zone in OnMouseDown exists on every row, even when no chip is drawn
             // here.
@@ -503,7 +503,7 @@ namespace PritaTia
                 // The badge's right edge lands at r.Right - reserve + 14, whatever the text width.
                 // With the like button shown that is r.Right - 76, which leaves 8px before the
                 // button's left edge at r.Right - 68. Without it, the edge is r.Right - 6.
-                Rectangle pr = new Rectangle(r.Right - (int)bw.Width - reserve, r.Y + System.Math.Max(0, (r.Height - 21) / 2), (int)bw.Width + 14, 21);
+                Rectangle pr = new Rectangle(r.Right - (int)bw.Width - reserve, r.Y + Math.Max(0, (r.Height - 21) / 2), (int)bw.Width + 14, 21);
                 Color bbg = BadgeColor(badge);
                 Color fbg = Color.FromArgb(bbg.R / 4, bbg.G / 4, bbg.B / 4);
                 using (GraphicsPath bgpath = FlatBtn.Round(pr, pr.Height / 2))

@@ -4,7 +4,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Text;
 using System.Net;
-using System.Windows.Forms;
 
 namespace PritaTia
 {
@@ -316,7 +315,7 @@ namespace PritaTia
         {
             try
             {
-                System.Net.CookieCollection cc = Jar().GetCookies(new Uri(Url() + "/"));
+                CookieCollection cc = Jar().GetCookies(new Uri(Url() + "/"));
                 for (int i = 0; i < cc.Count; i++)
                     if (cc[i].Name == "dmsid") { File.WriteAllText(CookiePath(), cc[i].Value + "\r\n", new UTF8Encoding(false)); return; }
             }
@@ -396,7 +395,7 @@ namespace PritaTia
                 }
             }
             catch { }
-            try { return System.Environment.UserName; } catch { return "匿名"; }
+            try { return Environment.UserName; } catch { return "匿名"; }
         }
 
         static string Friendly(Exception ex)
@@ -604,7 +603,7 @@ namespace PritaTia
         }
         public static string DonateAdd(string name, double amount, string note, out string err)
         {
-            string a = amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            string a = amount.ToString("0.00", CultureInfo.InvariantCulture);
             string url = Url() + "/donate?name=" + Esc(name) + "&amount=" + a + "&note=" + Esc(note == null ? "" : note);
             string r = PostText(url, new byte[0], 15000, AdminToken(), out err);
             return r == null ? null : r.Trim();
@@ -894,7 +893,7 @@ namespace PritaTia
         {
             try
             {
-                HttpWebRequest req = needAuth ? Make(Url() + pathAndQuery, "GET", 15000, 0) : Make(Url() + pathAndQuery, "GET", 15000, 0);
+                HttpWebRequest req = Make(Url() + pathAndQuery, "GET", 15000, 0);
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (Stream s = resp.GetResponseStream())
                 using (StreamReader r = new StreamReader(s, Encoding.UTF8))
@@ -1075,7 +1074,7 @@ namespace PritaTia
             if (names.Contains(stem)) return true;
             // 歌名全名匹配不上时，用「前缀=本地歌名」兜底
             foreach (string n in names)
-                if (n.Length > 0 && stem.StartsWith(n + "_", System.StringComparison.OrdinalIgnoreCase)) return true;
+                if (n.Length > 0 && stem.StartsWith(n + "_", StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
 
@@ -1236,10 +1235,10 @@ namespace PritaTia
             sb.AppendLine("  管理员口令：" + (CanUpload() ? "有 → 可以上传/删除" : "没有 → 只能搜索/下载"));   // ★v3.48
 
             // 网络代理：把「系统到底用不用代理」也说出来，方便区分问题出在哪。
-            System.Net.IWebProxy wp;
+            IWebProxy wp;
             try
             {
-                wp = System.Net.WebRequest.DefaultWebProxy;
+                wp = WebRequest.DefaultWebProxy;
                 if (wp == null) sb.AppendLine("  系统代理：无");
                 else
                 {

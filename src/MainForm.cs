@@ -213,7 +213,7 @@ namespace PritaTia
             {
                 if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) continue;
                 bool dup = false;
-                for (int k = 0; k < seen.Count; k++) if (AppEnv.SamePathPublic(seen[k], folder)) dup = true;
+                for (int k = 0; k < seen.Count; k++) if (AppEnv.SamePath(seen[k], folder)) dup = true;
                 if (dup) continue;
                 seen.Add(folder);
                 List<string> files = new List<string>();

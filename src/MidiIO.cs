@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Ports;
-using System.Media;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace PritaTia
 {
@@ -133,7 +129,7 @@ namespace PritaTia
                     // A data byte with no channel status seen earlier in the track cannot be
                     // interpreted, so it is skipped one byte at a time.
                     if (chan == 0) { p++; continue; }
-                    running = (byte)chan;
+                    running = chan;
                 }
                 int status = running & 0xF0;
                 int cs = running & 0x0F;
@@ -202,7 +198,7 @@ namespace PritaTia
                     if (ti.Instrument.Length == 0) ti.Instrument = GmName(prog);
                     p++;
                 }
-                else if (status == 0xD0) p += 1; else p += 1;
+                else p += 1;
             }
             // Notes still open when the track ends are closed at the track's last tick.
             for (int k = 0; k < starts.Length; k++)
@@ -308,7 +304,7 @@ namespace PritaTia
             List<byte> all = new List<byte>();
             all.AddRange(Encoding.ASCII.GetBytes("MThd"));
             // Format 1. The track count follows, then the division.
-            all.AddRange(new byte[] { 0, 0, 0, 6, 0, (byte)1 });
+            all.AddRange(new byte[] { 0, 0, 0, 6, 0, 1 });
             all.Add((byte)((nTracks >> 8) & 0xFF));
             all.Add((byte)(nTracks & 0xFF));
             all.Add((byte)((div >> 8) & 0xFF));
@@ -516,7 +512,7 @@ namespace PritaTia
         {
             try
             {
-                System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+                Stopwatch sw = Stopwatch.StartNew();
                 int curPitch = -1;
                 for (int i = 0; i < notes.Count; i++)
                 {

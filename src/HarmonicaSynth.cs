@@ -108,7 +108,7 @@ namespace PritaTia
             {
                 MidiNote nt = notes[i];
                 // Pitches outside 48..84 inclusive count as missed.
-                if (nt.Pitch < 48 || nt.Pitch > 84) { miss++; continue; }   // 采样库范围 C3..C6
+                if (nt.Pitch < Analyzer.LOW || nt.Pitch > Analyzer.HIGH) { miss++; continue; }   // 采样库范围 C3..C6
                 string layer = nt.Velocity >= 64 ? "loud" : "soft";
                 short[] s = GetSample(nt.Pitch, layer);
                 if (s == null || s.Length == 0) { miss++; continue; }

@@ -511,7 +511,7 @@ public static class KeyMap
         keyIndex = -1; octMod = 0; sharp = false;
         // The playable range is 48–84. 48–59 need MOD_LOW, 72–84 need MOD_HIGH, and 60–71 need no
         // modifier.
-        if (pitch < 48 || pitch > 84) return false;
+        if (pitch < Analyzer.LOW || pitch > Analyzer.HIGH) return false;
         int d;
         if (pitch <= 59) { octMod = 1; d = pitch - 48; }
         else if (pitch >= 72) { octMod = 2; d = pitch - 72; }

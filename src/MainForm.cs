@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -764,7 +765,7 @@ namespace PritaTia
         {
             string err;
             List<string[]> cs = Cloud.Comments(it.Name, out err);
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            StringBuilder sb = new StringBuilder();
             foreach (string[] c in cs) sb.Append(c[2]).Append(" · ").Append(c[3]).Append("\n").Append(c[4]).Append("\n\n");
             string t = Prompt.Ask(this, "评论 · " + it.Title(), (cs.Count == 0 ? (err.Length > 0 ? err : "还没有评论") : cs.Count + " 条评论（点「取消」只看）") + "\n写一条：", "");
             if (sb.Length > 0) Prompt.ShowText(this, "评论 · " + it.Title(), sb.ToString());
@@ -858,7 +859,7 @@ namespace PritaTia
             List<string[]> list = Cloud.Announcements(out err);
             if (list.Count == 0) return onlyNew ? "" : (err.Length > 0 ? err : "没有公告");
             List<string> seen = new List<string>((S.AnnounceSeen ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            StringBuilder sb = new StringBuilder();
             int before = seen.Count;
             foreach (string[] a in list)
             {
